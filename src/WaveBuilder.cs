@@ -880,6 +880,7 @@ namespace WaveBuilderModule
                         && m_ShouldRunCutsceneStripper)
                     {
                         CreateOrCheckOutAutoGenCutsceneWaves(wave, waveRelativePathUPPER, ref alteredWavePathOnly, ref alteredWaveExtOnly);
+                        cutsceneStripperWasUsed = true;
                     }
 
                     // A wave missing locally is force-synced, except in the generated cutscene
@@ -1121,7 +1122,7 @@ namespace WaveBuilderModule
                             new XAttribute("Name", "lipsync_" + localFolderPath),
                             new XAttribute("SourceFile", "@" + responseFile),
                             new XAttribute("Params", processArgs),
-                            new XAttribute("Tool", "Lipsync"),
+                            new XAttribute("Tool", "LipSync"),
                             new XAttribute("StopOnErrors", "true"),
                             new XAttribute("Caption", "Lipsync $(SourcePath)"));
                         taskGroup.Add(lipsyncTask);
@@ -1436,7 +1437,7 @@ namespace WaveBuilderModule
                 true, // allowRestartOnLocal
                 "XMLBuilder...",
                 String.Empty);
-            ProcessTimer.StopTimer("createTools");		
+            ProcessTimer.StopTimer("CreateTools");		
         }
 
         /// <summary>
