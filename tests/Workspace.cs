@@ -11,8 +11,8 @@ namespace WaveBuilderModule.Tests
 {
     /// <summary>
     /// A workspace for one test, run through the module as example/ joins it. Its absolute path
-    /// is upper-case and PENDINGWAVES links to PendingWaves, as the module's upper-cased paths
-    /// need (../shared/PLATFORM.md). Removed on Dispose.
+    /// is upper-case and PENDINGWAVES links to PendingWaves, so that the paths the module
+    /// upper-cases resolve on a file system that minds case. Removed on Dispose.
     /// </summary>
     public class Workspace : IDisposable
     {
