@@ -963,34 +963,39 @@ namespace WaveBuilderModule
                     FileStream outXgFileStream = new FileStream(responseFile, FileMode.Create, FileAccess.Write);
                     StreamWriter outXgStreamWriter = new StreamWriter(outXgFileStream);
 
-                    foreach (string path in WaveFiles)
+                    try
                     {
-                        string waveRelativePath = path;
-                        outXgStreamWriter.Write("\"");
-
-                        string destWaveRelativePath = Path.Combine(destinationWaveFolderPath, Path.GetFileName(waveRelativePath));
-                        // Backslashes are doubled inside the quoted entry. Example: C:\B\X.WAV is
-                        // written as "C:\\B\\X.WAV".
-                        destWaveRelativePath = destWaveRelativePath.Replace("\\", "\\\\");
-                        outXgStreamWriter.Write(destWaveRelativePath);
-                        outXgStreamWriter.WriteLine("\"");
-
-                        Console.Out.WriteLine("Copying " + waveRelativePath + " to " + destWaveRelativePath);
-                        // Copies overwrite and clear read-only, because synced source files are
-                        // typically read-only and the tools write beside them.
-                        File.Copy(waveRelativePath, destWaveRelativePath, /*overwrite=*/true);
-
-                        FileAttributes attr = File.GetAttributes(destWaveRelativePath);
-
-                        if ((attr & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+                        foreach (string path in WaveFiles)
                         {
-                            attr = attr & ~FileAttributes.ReadOnly;
-                            File.SetAttributes(destWaveRelativePath, attr);
+                            string waveRelativePath = path;
+                            outXgStreamWriter.Write("\"");
+
+                            string destWaveRelativePath = Path.Combine(destinationWaveFolderPath, Path.GetFileName(waveRelativePath));
+                            // Backslashes are doubled inside the quoted entry. Example: C:\B\X.WAV is
+                            // written as "C:\\B\\X.WAV".
+                            destWaveRelativePath = destWaveRelativePath.Replace("\\", "\\\\");
+                            outXgStreamWriter.Write(destWaveRelativePath);
+                            outXgStreamWriter.WriteLine("\"");
+
+                            Console.Out.WriteLine("Copying " + waveRelativePath + " to " + destWaveRelativePath);
+                            // Copies overwrite and clear read-only, because synced source files are
+                            // typically read-only and the tools write beside them.
+                            File.Copy(waveRelativePath, destWaveRelativePath, /*overwrite=*/true);
+
+                            FileAttributes attr = File.GetAttributes(destWaveRelativePath);
+
+                            if ((attr & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+                            {
+                                attr = attr & ~FileAttributes.ReadOnly;
+                                File.SetAttributes(destWaveRelativePath, attr);
+                            }
                         }
                     }
-
-                    outXgStreamWriter.Close();
-                    outXgFileStream.Close();
+                    finally
+                    {
+                        outXgStreamWriter.Close();
+                        outXgFileStream.Close();
+                    }
 
                     #region Write out the tasks
                     var taskGroup = new XElement("TaskGroup", 
@@ -1822,13 +1827,13 @@ namespace WaveBuilderModule
                         else
                         {
                             // Example: output root O gives
-                            // O\SFX\CUTSCENE_MASTERED_ONLY\<bankName>.awc, built from the bank
+                            // O\SFX\CUTSCENE_MASTERED_ONLY\<bankName>_ONLY.awc, built from the bank
                             // name as read from the CUTSCENE line.
                             string filePath = Path.Combine(
                                 m_assetManager.GetLocalPath(m_projectSettings.GetBuildOutputPath()),
                                 "SFX",
                                 "CUTSCENE_MASTERED_ONLY",
-                                bankName);
+                                bankName + "_ONLY");
 
                             filePath += ".awc";
 

@@ -181,6 +181,19 @@ namespace WaveBuilderModule.Tests
                 Assert.Equal("cutsceneStripper_CUTSCENE/SCENE_MASTERED", DependsOn(manifest, "resample_CUTSCENE/SCENE_MASTERED"));
                 Assert.NotNull(Task(manifest, "bankBuild_CUTSCENE_MASTERED_ONLY/SCENE_MASTERED_ONLY"));
             }
+            using (var workspace = new Workspace())
+            {
+                // A MASTERED bank whose pending block holds only removes takes its twin's bank file with it.
+                workspace.Built("CUTSCENE", "<Bank name=\"SCENE_MASTERED\"><Wave name=\"A_MASTERED.WAV\"/></Bank>");
+                workspace.Built("CUTSCENE_MASTERED_ONLY", "<Bank name=\"SCENE_MASTERED_ONLY\"><Wave name=\"A_MASTERED_ONLY.WAV\"/></Bank>");
+                workspace.Pending("CUTSCENE", "<Pack name=\"CUTSCENE\">\n<Bank name=\"SCENE_MASTERED\" headerSize=\"0\">\n" +
+                    "<Wave name=\"A_MASTERED.WAV\" operation=\"remove\" />\n</Bank>\n</Pack>");
+                workspace.Write("AUDIO/BUILD/SFX/CUTSCENE_MASTERED_ONLY/SCENE_MASTERED_ONLY.awc", string.Empty);
+
+                workspace.Run("CUTSCENE", Workspace.RequiredTools + Workspace.CutsceneStripper);
+
+                Assert.True(workspace.Lists(workspace.ChangeList.Deletes, "AUDIO/BUILD/SFX/CUTSCENE_MASTERED_ONLY/SCENE_MASTERED_ONLY.awc"));
+            }
         }
 
         [Fact]
