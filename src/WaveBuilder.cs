@@ -650,8 +650,7 @@ namespace WaveBuilderModule
                 wavOutputPath.Append(".awc");
                 string wavPath = wavOutputPath.ToString();
 
-                string message2 = "Adding bank job: " + wavPath;
-                Console.Out.WriteLine(message2);
+                Console.Out.WriteLine("Adding bank job: " + wavPath);
 
                 // create directories if required
                 if (!Directory.Exists(bankOutputPath))
@@ -965,9 +964,8 @@ namespace WaveBuilderModule
 
                     try
                     {
-                        foreach (string path in WaveFiles)
+                        foreach (string waveRelativePath in WaveFiles)
                         {
-                            string waveRelativePath = path;
                             outXgStreamWriter.Write("\"");
 
                             string destWaveRelativePath = Path.Combine(destinationWaveFolderPath, Path.GetFileName(waveRelativePath));
@@ -1085,9 +1083,8 @@ namespace WaveBuilderModule
                             new XAttribute("Caption", "Gesture $(SourcePath)"));
                         taskGroup.Add(gestureTask);
 
-                        foreach (string path in WaveFiles)
+                        foreach (string waveRelativePath in WaveFiles)
                         {
-                            string waveRelativePath = path;
                             string gestFilePath = System.Text.RegularExpressions.Regex.Replace(waveRelativePath, @"\.WAV", ".gesture", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                             string gestFileName = Path.GetFileName(gestFilePath);
 
@@ -1662,17 +1659,15 @@ namespace WaveBuilderModule
                                 // Adds every source wave that has no X_ONLY.WAV counterpart in the
                                 // twin bank. Names are compared upper-cased, so case differences
                                 // do not create duplicates.
-                                foreach (var waveLoadedNode in mcToDoElement.Elements())
+                                foreach (var waveLoadedElement in mcToDoElement.Elements())
                                 {
-                                    XElement waveLoadedElement = waveLoadedNode;
                                     string waveLoadedString = waveLoadedElement.Attribute("name").Value;
 
                                     if (waveLoadedString.ToUpper().Contains(".WAV"))
                                     {
                                         bool hasfile = false;
-                                        foreach (var waveReadyNode in mcGameReadyToDoElement.Elements())
+                                        foreach (var waveReadyElement in mcGameReadyToDoElement.Elements())
                                         {
-                                            XElement waveReadyElement = waveReadyNode;
                                             string waveReadyString = waveReadyElement.Attribute("name").Value;
 
                                             if (waveReadyString.ToUpper().Contains(".WAV"))
@@ -1709,8 +1704,7 @@ namespace WaveBuilderModule
                                 // added by the loop above appears twice in the generated file.
                                 foreach (string s in addWaveList)
                                 {
-                                    string waveName = s;
-                                    cutsceneMasteredPendingXml.WriteLine(waveName.Replace(".WAV", "_ONLY.WAV"));
+                                    cutsceneMasteredPendingXml.WriteLine(s.Replace(".WAV", "_ONLY.WAV"));
                                 }
 
                                 foreach (string s in removeList)
@@ -1739,17 +1733,15 @@ namespace WaveBuilderModule
 
                                 // The reverse pass: twin waves with no source wave in CUTSCENE are
                                 // marked for delete and written as remove operations.
-                                foreach (var waveReadyNode in mcGameReadyToDoElement.Elements())
+                                foreach (var waveReadyElement in mcGameReadyToDoElement.Elements())
                                 {
-                                    XElement waveReadyElement = waveReadyNode;
                                     string waveReadyString = waveReadyElement.Attribute("name").Value;
 
                                     if (waveReadyString.ToUpper().Contains(".WAV"))
                                     {
                                         bool hasfile = false;
-                                        foreach (var waveLoadedNode in mcToDoElement.Elements())
+                                        foreach (var waveLoadedElement in mcToDoElement.Elements())
                                         {
-                                            XElement waveLoadedElement = waveLoadedNode;
                                             string waveLoadedString = waveLoadedElement.Attribute("name").Value;
 
                                             if (waveLoadedString.ToUpper().Contains(".WAV"))
@@ -1807,9 +1799,8 @@ namespace WaveBuilderModule
                                     // Lists every .WAV of the source bank as an add with the _ONLY
                                     // suffix. This relies on the source bank being present in the
                                     // built waves.
-                                    foreach (var waveLoadedNode in mcToDoElement.Elements())
+                                    foreach (var waveLoadedElement in mcToDoElement.Elements())
                                     {
-                                        XElement waveLoadedElement = waveLoadedNode;
                                         string waveLoadedString = waveLoadedElement.Attribute("name").Value;
 
                                         if (waveLoadedString.ToUpper().Contains(".WAV"))
