@@ -106,10 +106,10 @@ namespace WaveBuilderModule
                 fs.Run(m_builtWavesPath, m_builtWavesFolder);
             }
 
-            string cutsceneExportDataPath = (m_builtWavesFolder + "CUTSCENE_MASTERED_ONLY.XML").Replace("Built", "Pending");
-            if (File.Exists(cutsceneExportDataPath))
+            string cutsceneMasteredOnlyXml = (m_builtWavesFolder + "CUTSCENE_MASTERED_ONLY.XML").Replace("Built", "Pending");
+            if (File.Exists(cutsceneMasteredOnlyXml))
             {
-                File.Delete(cutsceneExportDataPath);
+                File.Delete(cutsceneMasteredOnlyXml);
             }
         }
 
@@ -710,7 +710,7 @@ namespace WaveBuilderModule
                 bool createGestureFiles = false;
                 bool createLipSyncData = false;
                 bool cutsceneStripperWasUsed = false;
-                bool hasGestureDirForBankBeenChecked = false;
+                bool hasLipsyncDirForBankBeenChecked = false;
 
                 // Descendants covers waves inside sub-folders of the bank, and they all land
                 // flattened in one build folder.
@@ -752,7 +752,7 @@ namespace WaveBuilderModule
                             createLipSyncData = true;
 
                             // Get latest...
-                            if (hasGestureDirForBankBeenChecked == false)
+                            if (hasLipsyncDirForBankBeenChecked == false)
                             {
                                 string tempFacialAnimPath = Regex.Replace(waveBasePath, @"\\WAVES\\", @"\LIPSYNCANIMS\", RegexOptions.IgnoreCase);
                                 tempFacialAnimPath = Path.Combine(tempFacialAnimPath, "...");
@@ -769,7 +769,7 @@ namespace WaveBuilderModule
                                     Console.WriteLine(e.Message);
                                 }
 
-                                hasGestureDirForBankBeenChecked = true;
+                                hasLipsyncDirForBankBeenChecked = true;
                             }
                         }
                     }
@@ -788,7 +788,7 @@ namespace WaveBuilderModule
                     }
 
                     bool preserveTransient = createGrnFiles || hasPreserveTransientTag(wave);
-                    XElement tag = FindTag(wave, "markSilence");
+                    XElement markSilenceTag = FindTag(wave, "markSilence");
                     XElement iterativeTag = FindTag(wave, "iterativeEncoding");
 
                     WaveProperties props = new WaveProperties();
@@ -821,9 +821,9 @@ namespace WaveBuilderModule
                     props.BuiltAsset.ForceInternalEncoder = (FindTag(wave, "forceInternalEncoder") != null);
                     // A markSilence or iterativeEncoding tag without a value still switches the
                     // option on, with an empty string.
-                    if (tag != null)
+                    if (markSilenceTag != null)
                     {
-                        XAttribute value = tag.Attribute("value");
+                        XAttribute value = markSilenceTag.Attribute("value");
                         if (value != null)
                         {
                             props.BuiltAsset.MarkSilence = value.Value;
@@ -851,12 +851,12 @@ namespace WaveBuilderModule
                     // Example: ...\WAVES\B\X.WAV is checked as
                     // ...\LIPSYNCANIMS\B\X.CUSTOM_LIPSYNC. The replacements match only upper-case
                     // text, which is why the path is upper-cased first.
-                    string test = waveRelativePath
+                    string customLipsyncPath = waveRelativePath
                         .ToUpper()
                         .Replace(@"\WAVES\", @"\LIPSYNCANIMS\")
                         .Replace(".WAV", ".CUSTOM_LIPSYNC");
 
-                    if (m_assetManager.ExistsAsAsset(test, false))
+                    if (m_assetManager.ExistsAsAsset(customLipsyncPath, false))
                     {
                         props.BuiltAsset.CustomLipsync = true;
                     }
@@ -1165,7 +1165,7 @@ namespace WaveBuilderModule
 
                     if (createGrnFiles)
                     {
-                        var granulerTask = new XElement("Task", 
+                        var granularTask = new XElement("Task", 
                             new XAttribute("Name", "granular_packet_generator" + localFolderPath),
                             new XAttribute("SourceFile", "@" + responseFile),
                             new XAttribute("Params", processArgs),
@@ -1173,7 +1173,7 @@ namespace WaveBuilderModule
                             new XAttribute("Tool", "GranularBuilder"),
                             new XAttribute("StopOnErrors", "true"),
                             new XAttribute("Caption", "Compute granular packets $(SourcePath)"));
-                        taskGroup.Add(granulerTask);
+                        taskGroup.Add(granularTask);
                     }
 
                     if (hasStreamingBlockBytes)
@@ -1275,8 +1275,8 @@ namespace WaveBuilderModule
                 if (!File.Exists(alteredWavePathOnly))
                 {
                     Directory.CreateDirectory(alteredWavePathOnly.Remove(alteredWavePathOnly.LastIndexOf(@"\")));
-                    FileStream createOnlyWaveStreamWriter = File.Create(alteredWavePathOnly);
-                    createOnlyWaveStreamWriter.Close();
+                    FileStream createOnlyWaveStream = File.Create(alteredWavePathOnly);
+                    createOnlyWaveStream.Close();
                 }
                 File.SetAttributes(alteredWavePathOnly, FileAttributes.Normal);
 
@@ -1852,9 +1852,9 @@ namespace WaveBuilderModule
 
             // The reference parameter is replaced with a new list holding the generated file last,
             // so ProcessWavesFiles sees it after the CUTSCENE file.
-            var l = pendingWavesFiles.ToList();
-            l.Add(cutsceneMasteredOnlyXml);
-            pendingWavesFiles = l;
+            var pendingWavesFileList = pendingWavesFiles.ToList();
+            pendingWavesFileList.Add(cutsceneMasteredOnlyXml);
+            pendingWavesFiles = pendingWavesFileList;
             ProcessTimer.StopTimer("HandleCutsceneXml");		
         }
         
@@ -1926,9 +1926,9 @@ namespace WaveBuilderModule
                 {
                     // The CUTSCENE handling runs at most once, and only when the pending
                     // CUTSCENE.XML is among the files being processed.
-                    string cutsceneExportDataPath = (m_builtWavesFolder.ToUpper() + "CUTSCENE.XML").Replace("BUILT", "PENDING");
+                    string cutscenePendingXml = (m_builtWavesFolder.ToUpper() + "CUTSCENE.XML").Replace("BUILT", "PENDING");
 
-                    if (xmlFile.ToUpper().Contains(cutsceneExportDataPath.ToUpper()))
+                    if (xmlFile.ToUpper().Contains(cutscenePendingXml.ToUpper()))
                     {
                         // The delete list must be filled first, because HandleCutsceneXml writes
                         // its removes before the per-bank changes.
