@@ -273,7 +273,7 @@ namespace WaveBuilderModule
         private static string GetPath(XElement element)
         {
             ProcessTimer.StartTimer("GetPath");		
-            var path = new System.Text.StringBuilder();
+            var path = new StringBuilder();
             foreach (var ancestor in element.AncestorsAndSelf().InDocumentOrder())
             {
                 if (ancestor.Attribute("name") != null)
@@ -330,7 +330,7 @@ namespace WaveBuilderModule
             // The XPath is built from element name and name attribute at each level. Example: "/"
             // + Pack P then Bank B gives //Pack[@name='P']/Bank[@name='B']. The name is placed
             // between single quotes, so names must not contain one.
-            var pendingNodePath = new System.Text.StringBuilder(parentNodePath);
+            var pendingNodePath = new StringBuilder(parentNodePath);
             pendingNodePath.Append("/");
             pendingNodePath.Append(pendingElement.Name);
             pendingNodePath.Append("[@name='");
@@ -1006,7 +1006,7 @@ namespace WaveBuilderModule
 
                     // Shared argument string for every per-wave task. $(SourcePath) is filled in
                     // per response-file entry by the runner.
-                    var args = new System.Text.StringBuilder();
+                    var args = new StringBuilder();
                     args.Append("-inputFile ");
                     args.Append("\"$(SourcePath)\" ");
                     args.Append("-outputDir ");
@@ -1085,7 +1085,7 @@ namespace WaveBuilderModule
 
                         foreach (string waveRelativePath in WaveFiles)
                         {
-                            string gestFilePath = System.Text.RegularExpressions.Regex.Replace(waveRelativePath, @"\.WAV", ".gesture", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            string gestFilePath = Regex.Replace(waveRelativePath, @"\.WAV", ".gesture", RegexOptions.IgnoreCase);
                             string gestFileName = Path.GetFileName(gestFilePath);
 
                             if (File.Exists(gestFilePath))
@@ -1609,7 +1609,7 @@ namespace WaveBuilderModule
                     // later patterns cover lines where the operation="add" attribute sits before
                     // or after the name.
                     Match matchName = Regex.Match(line, @"Bank name=(.*) header");
-                    string bankName = matchName.Groups[1].Value.Replace("\"", string.Empty).Replace("\"", string.Empty);
+                    string bankName = matchName.Groups[1].Value.Replace("\"", string.Empty);
                     if (bankName.Equals(string.Empty))
                     {
                         matchName = Regex.Match(line, @"Bank operation=\""add\"" name=\""(.*)\"">");
@@ -2029,8 +2029,8 @@ namespace WaveBuilderModule
                 // deleted.
                 if (null == pendingDoc.Root)
                 {
-                    System.Console.WriteLine("Pending wave doc invalid: " + xmlFile);
-                    System.Console.WriteLine(pendingDoc.ToString());
+                    Console.WriteLine("Pending wave doc invalid: " + xmlFile);
+                    Console.WriteLine(pendingDoc.ToString());
                     continue;
                 }
 
